@@ -500,7 +500,7 @@ namespace L2Launcher {
         }
 
         // source rectangle of `image` that exactly fills a width x height area (cover-fit, centered)
-        static RectangleF CoverSource(System.Drawing.Image image, int width, int height) {
+        internal static RectangleF CoverSource(System.Drawing.Image image, int width, int height) {
             // Crops the source to the target aspect ratio and keeps the middle. Example: a
             // 1920x1080 image into 960x440 gives a target ratio of about 2.18 against 1.78, so the
             // full width is kept at a height of 1920 / 2.18 = 880, starting at y = (1080 - 880) /

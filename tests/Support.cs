@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using L2Launcher.Stubs;
+using Xunit;
+
+// Lang.Code, the launcher's BaseDir and the forms are shared by every test
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace L2Launcher.Tests
+{
+    /// <summary>
+    /// A folder served by the update-server stand-in on a free port; its files under
+    /// arquivos/ sit in a folder of their own (Name), which the launcher fills in its BaseDir.
+    /// </summary>
+    sealed class ServedFolder : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "l2srv-" + Guid.NewGuid().ToString("N"));
+        public readonly string Name = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly string Url;
+        readonly UpdateServer server;
+
+        public ServedFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "arquivos"));
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new UpdateServer(Root, port);
+            Url = "http://127.0.0.1:" + port + "/";
+        }
+
+        /// <summary>Where the launcher puts this folder's files.</summary>
+        public string Local
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Name); }
+        }
+
+        /// <summary>Writes a file under the served folder (relative path with '/').</summary>
+        public string Put(string relative, string text)
+        {
+            string path = Path.Combine(Root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>A file of the update, under arquivos/Name/.</summary>
+        public string PutFile(string relative, string text)
+        {
+            return Put("arquivos/" + Name + "/" + relative, text);
+        }
+
+        /// <summary>A launcher configuration pointed at this server, the game under Local.</summary>
+        public Config Config()
+        {
+            Config c = new Config();
+            c.Server = Url;
+            c.FilesUrl = Url + "arquivos/";
+            c.Game = Name + "/system/l2.exe";
+            c.Id = "Teste";
+            return c;
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+            foreach (string dir in new[] { Root, Local })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
+
+    static class Support
+    {
+        public static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                         .Invoke(target, args);
+        }
+
+        public static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        /// <summary>Runs the window's message loop until done() holds (or the time runs out).</summary>
+        public static bool PumpUntil(Func<bool> done, int seconds)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+    }
+}
