@@ -27,10 +27,7 @@ namespace L2Launcher.Tests
         public ServedFolder()
         {
             Directory.CreateDirectory(Path.Combine(Root, "arquivos"));
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Support.FreePort();
             server = new UpdateServer(Root, port);
             Url = "http://127.0.0.1:" + port + "/";
         }
@@ -77,6 +74,32 @@ namespace L2Launcher.Tests
 
     static class Support
     {
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>A temporary folder of the test's own.</summary>
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "l2t-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Writes a shell script with its run bit.</summary>
+        public static string Script(string path, string body)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+            return path;
+        }
+
         public static object Call(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
