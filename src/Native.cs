@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 
 namespace L2Launcher {
     /*
-     * The few Win32 calls of the borderless window. Where the DLL or the entry point does
-     * not exist (older Windows, Mono) each helper does nothing and throws nothing.
+     * As poucas chamadas Win32 da janela sem borda. Onde a DLL ou a função não existe
+     * (Windows antigo, Mono) cada uma não faz nada e não lança nada.
      */
     static class Native {
         const int WM_NCLBUTTONDOWN = 0xA1;
@@ -27,18 +27,18 @@ namespace L2Launcher {
         [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
         static extern int SetWindowTheme(IntPtr hwnd, string appName, string idList);
 
-        /// <summary>Starts moving the window as if its title bar had been pressed.</summary>
+        /// <summary>Começa a mover a janela como se a barra de título tivesse sido clicada.</summary>
         public static void DragWindow(IntPtr handle) {
             Try(() => { ReleaseCapture(); SendMessage(handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero); });
         }
 
-        /// <summary>Rounded corners (Windows 11).</summary>
+        /// <summary>Cantos arredondados (Windows 11).</summary>
         public static void RoundCorners(IntPtr handle) {
             int round = DWMWCP_ROUND;
             Try(() => DwmSetWindowAttribute(handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref round, sizeof(int)));
         }
 
-        /// <summary>Dark scrollbars of the Explorer dark theme.</summary>
+        /// <summary>Barras de rolagem escuras do tema escuro do Explorer.</summary>
         public static void DarkScrollbars(IntPtr handle) {
             Try(() => SetWindowTheme(handle, "DarkMode_Explorer", null));
         }

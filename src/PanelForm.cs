@@ -9,10 +9,10 @@ using System.Windows.Forms;
 
 namespace L2Launcher {
     /*
-     * The compact window of layout=painel: system frame, logo (or name and tagline), links,
-     * status and detail lines, file and total bars, JOGAR and VERIFICAR ARQUIVOS. No news box.
-     * Texts and links go through cfg.Get, so key_xx variants and the server's launcher.ini,
-     * read before each update into cfg.Remote, take effect.
+     * A janela compacta do layout=painel: moldura do sistema, logo (ou nome e subtítulo), links,
+     * linhas de status e detalhe, barras do arquivo e do total, JOGAR e VERIFICAR ARQUIVOS; sem
+     * notícias. Textos e links passam por cfg.Get, então valem as variantes chave_xx e o
+     * launcher.ini do servidor, lido para cfg.Remote antes de cada atualização.
      */
     class PanelForm : Form {
         const int W = 520;
@@ -34,7 +34,7 @@ namespace L2Launcher {
         PrimeBar barTotal;
         PrimeButton btnPlay;
         PrimeButton btnCheck;
-        // site, discord, doações, cadastro, laid out from the left
+        // site, discord, doações, cadastro, da esquerda para a direita
         readonly Label[] links = new Label[4];
 
         public PanelForm(Config cfg) {
@@ -53,11 +53,11 @@ namespace L2Launcher {
             Font = new Font("Segoe UI", 9f);
             ClientSize = new Size(S(W), S(H));
             DoubleBuffered = true;
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { /* keep the default icon */ }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { /* fica o ícone padrão */ }
 
             lblName = MakeLabel(20, 10, W - 40, 36, new Font("Palatino Linotype", 20f, FontStyle.Bold), theme.Accent);
             lblTagline = MakeLabel(22, 46, W - 44, 18, new Font("Segoe UI", 8f), theme.Muted);
-            lblName.Visible = lblTagline.Visible = logo == null;     // the logo carries the brand
+            lblName.Visible = lblTagline.Visible = logo == null;     // o logo já traz a marca
 
             for (int i = 0; i < links.Length; i++) {
                 var l = MakeLabel(0, HeaderH + 6, 0, 22, new Font("Segoe UI Semibold", 8.5f), theme.Muted);
@@ -114,7 +114,7 @@ namespace L2Launcher {
             return l;
         }
 
-        /// <summary>Name, tagline and links as cfg.Get gives them now (embedded, key_xx or remote).</summary>
+        /// <summary>Nome, subtítulo e links como cfg.Get os dá agora (embutido, chave_xx ou remoto).</summary>
         void ShowTexts() {
             string name = cfg.Get("nome", cfg.Name);
             Text = name;
@@ -126,7 +126,7 @@ namespace L2Launcher {
             string[] texts = { Lang.T("SITE", "WEBSITE", "SITIO WEB", "САЙТ"), "DISCORD",
                                Lang.T("DOAÇÕES", "DONATE", "DONACIONES", "ПОЖЕРТВОВАНИЯ"),
                                Lang.T("CADASTRO", "REGISTER", "REGISTRO", "РЕГИСТРАЦИЯ") };
-            // a link without address is left out and leaves no gap
+            // link sem endereço fica de fora e não deixa buraco
             int left = S(16);
             for (int i = 0; i < links.Length; i++) {
                 links[i].Visible = !string.IsNullOrEmpty(urls[i]);
@@ -174,7 +174,7 @@ namespace L2Launcher {
         }
 
         void RunUpdater(bool full) {
-            // the server's launcher.ini before each update; a failure keeps the Remote there was
+            // launcher.ini do servidor antes de cada atualização; se falhar, fica o Remote que havia
             try {
                 cfg.Remote = Config.ParsePairs(Updater.DownloadText(cfg.Server + "launcher.ini", 10000));
                 BeginInvoke((MethodInvoker)ShowTexts);

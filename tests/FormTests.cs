@@ -32,6 +32,22 @@ namespace L2Launcher.Tests
         }
 
         [Fact]
+        public void Launcher_window_tells_when_the_server_cannot_be_reached()
+        {
+            Lang.Code = "pt";
+            Config cfg = new Config();
+            cfg.Server = "http://127.0.0.1:" + Support.FreePort() + "/";
+            using (LauncherForm form = new LauncherForm(cfg))
+            {
+                form.Show();
+                Label status = Support.Field<Label>(form, "lblStatus"), detail = Support.Field<Label>(form, "lblDetail");
+                Assert.True(Support.PumpUntil(() => status.Text == "Não foi possível conectar ao servidor de atualização.", 30), status.Text);
+                Assert.Equal("Verifique sua internet ou tente novamente em alguns minutos.", detail.Text);
+                Assert.True(Support.PumpUntil(() => Support.Field<PrimeButton>(form, "btnCheck").Enabled, 5));
+            }
+        }
+
+        [Fact]
         public void Classic_layout_without_banner_has_the_news_panel_and_only_links_with_address()
         {
             Lang.Code = "pt";
@@ -131,6 +147,33 @@ namespace L2Launcher.Tests
                         Support.Call(panel, "StartCheck", true);
                         Assert.True(Support.PumpUntil(() => check.Enabled && status.Text.StartsWith("Everything"), 30));
                         Assert.Equal("Remote tagline", tagline.Text);
+                    }
+                }
+            }
+            finally { Lang.Code = "pt"; }
+        }
+
+        [Fact]
+        public void Panel_names_the_file_it_is_downloading()
+        {
+            Lang.Code = "en";
+            try
+            {
+                using (ServedFolder srv = new ServedFolder())
+                {
+                    // um md5 que nunca confere deixa o download nas tentativas por alguns segundos
+                    string path = srv.Name + "/x.txt";
+                    srv.Put("arquivos/arquivos/" + path, "12345");
+                    srv.Put("arquivos/manifest", Updater.ManifestHeader + "\n" + new string('0', 32) + "\t5\t" + path + "\n");
+                    Config cfg = srv.Config();
+                    cfg.Server = srv.Url + "arquivos/";
+                    cfg.FilesUrl = cfg.Server + "arquivos/";
+                    using (PanelForm panel = new PanelForm(cfg))
+                    {
+                        panel.Show();
+                        Label status = Support.Field<Label>(panel, "lblStatus");
+                        Assert.True(Support.PumpUntil(() => status.Text == "Downloading (1/1): " + path, 10), status.Text);
+                        Assert.True(Support.PumpUntil(() => status.Text.StartsWith("Failed to download " + path), 15), status.Text);
                     }
                 }
             }

@@ -20,8 +20,8 @@ namespace L2Launcher.Tests
         static Process first;
 
         /// <summary>
-        /// Starts a copy of the launcher in a folder of its own, its external INI pointed at srv,
-        /// which serves served as the new L2Launcher.exe.
+        /// Abre uma cópia do launcher numa pasta própria, com o INI externo apontando para srv,
+        /// que serve "served" como o novo L2Launcher.exe.
         /// </summary>
         static string Start(ServedFolder srv, byte[] served, params string[] leftovers)
         {

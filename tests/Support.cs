@@ -8,14 +8,14 @@ using System.Windows.Forms;
 using L2Launcher.Stubs;
 using Xunit;
 
-// Lang.Code, the launcher's BaseDir and the forms are shared by every test
+// Lang.Code, o BaseDir do launcher e as janelas são de todos os testes
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace L2Launcher.Tests
 {
     /// <summary>
-    /// A folder served by the update-server stand-in on a free port; its files under
-    /// arquivos/ sit in a folder of their own (Name), which the launcher fills in its BaseDir.
+    /// Pasta servida pelo stand-in do servidor numa porta livre; os arquivos dela em arquivos/
+    /// ficam numa pasta própria (Name), que o launcher cria no seu BaseDir.
     /// </summary>
     sealed class ServedFolder : IDisposable
     {
@@ -32,13 +32,13 @@ namespace L2Launcher.Tests
             Url = "http://127.0.0.1:" + port + "/";
         }
 
-        /// <summary>Where the launcher puts this folder's files.</summary>
+        /// <summary>Onde o launcher põe os arquivos desta pasta.</summary>
         public string Local
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Name); }
         }
 
-        /// <summary>Writes a file under the served folder (relative path with '/').</summary>
+        /// <summary>Grava um arquivo na pasta servida (caminho relativo com '/').</summary>
         public string Put(string relative, string text)
         {
             string path = Path.Combine(Root, relative);
@@ -47,13 +47,13 @@ namespace L2Launcher.Tests
             return path;
         }
 
-        /// <summary>A file of the update, under arquivos/Name/.</summary>
+        /// <summary>Um arquivo da atualização, em arquivos/Name/.</summary>
         public string PutFile(string relative, string text)
         {
             return Put("arquivos/" + Name + "/" + relative, text);
         }
 
-        /// <summary>A launcher configuration pointed at this server, the game under Local.</summary>
+        /// <summary>Configuração apontada para este servidor, com o jogo em Local.</summary>
         public Config Config()
         {
             Config c = new Config();
@@ -83,7 +83,7 @@ namespace L2Launcher.Tests
             return port;
         }
 
-        /// <summary>A temporary folder of the test's own.</summary>
+        /// <summary>Pasta temporária do próprio teste.</summary>
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "l2t-" + Guid.NewGuid().ToString("N"));
@@ -91,7 +91,7 @@ namespace L2Launcher.Tests
             return dir;
         }
 
-        /// <summary>Writes a shell script with its run bit.</summary>
+        /// <summary>Grava um script de shell com permissão de execução.</summary>
         public static string Script(string path, string body)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -111,7 +111,7 @@ namespace L2Launcher.Tests
             return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
-        /// <summary>Runs the window's message loop until done() holds (or the time runs out).</summary>
+        /// <summary>Processa as mensagens das janelas até done() valer (ou o tempo acabar).</summary>
         public static bool PumpUntil(Func<bool> done, int seconds)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
