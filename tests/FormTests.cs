@@ -164,10 +164,7 @@ namespace L2Launcher.Tests
                     // um md5 que nunca confere deixa o download nas tentativas por alguns segundos
                     string path = srv.Name + "/x.txt";
                     srv.Put("arquivos/arquivos/" + path, "12345");
-                    srv.Put("arquivos/manifest", Updater.ManifestHeader + "\n" + new string('0', 32) + "\t5\t" + path + "\n");
-                    Config cfg = srv.Config();
-                    cfg.Server = srv.Url + "arquivos/";
-                    cfg.FilesUrl = cfg.Server + "arquivos/";
+                    Config cfg = srv.ConfigWithManifest(Updater.ManifestHeader + "\n" + new string('0', 32) + "\t5\t" + path + "\n");
                     using (PanelForm panel = new PanelForm(cfg))
                     {
                         panel.Show();

@@ -64,6 +64,19 @@ namespace L2Launcher.Tests
             return c;
         }
 
+        /// <summary>
+        /// Configuração cujo servidor é a pasta arquivos/ daqui, com o manifesto dado no lugar do
+        /// que o stand-in calcula (os arquivos dele ficam em arquivos/arquivos/).
+        /// </summary>
+        public Config ConfigWithManifest(string manifest)
+        {
+            Put("arquivos/manifest", manifest);
+            Config c = Config();
+            c.Server = Url + "arquivos/";
+            c.FilesUrl = c.Server + "arquivos/";
+            return c;
+        }
+
         public void Dispose()
         {
             server.Dispose();

@@ -87,9 +87,7 @@ namespace L2Launcher.Tests
             Lang.Code = "pt";
             using (ServedFolder srv = new ServedFolder())
             {
-                srv.Put("arquivos/manifest", "<html>outra coisa</html>");
-                Config cfg = srv.Config();
-                cfg.Server = srv.Url + "arquivos/";
+                Config cfg = srv.ConfigWithManifest("<html>outra coisa</html>");
                 UiState ui = new UiState();
                 LauncherException ex = Assert.Throws<LauncherException>(() => new Updater(cfg, false, ui).Run());
                 Assert.Equal("O endereço configurado não é um servidor de atualização válido.", ex.Message);
@@ -114,15 +112,12 @@ namespace L2Launcher.Tests
                 string ok = srv.Name + "/ok.txt";
                 srv.Put("arquivos/arquivos/" + ok, "ok");
                 string md5 = Md5("ok");
-                srv.Put("arquivos/manifest", Updater.ManifestHeader + "\n" +
+                Config cfg = srv.ConfigWithManifest(Updater.ManifestHeader + "\n" +
                     md5 + "\t2\t" + ok + "\r\n" +
                     md5 + "\t2\t../fora.txt\n" + md5 + "\t2\t" + srv.Name + "/../fora.txt\n" +
                     md5 + "\t2\t/fora.txt\n" + md5 + "\t2\t" + srv.Name + "\\fora.txt\n" + md5 + "\t2\tc:fora.txt\n" +
                     md5 + "\t2\t" + srv.Name + "//fora.txt\n" + md5.Substring(1) + "\t2\tcurto.txt\n" +
                     md5 + "\tdois\tnumero.txt\n" + md5 + "\t2\n");
-                Config cfg = srv.Config();
-                cfg.Server = srv.Url + "arquivos/";
-                cfg.FilesUrl = cfg.Server + "arquivos/";
                 Updater up;
                 UiSnapshot snap = Run(cfg, false, out up);
                 Assert.Equal(1, up.UpdatedCount);
@@ -138,10 +133,7 @@ namespace L2Launcher.Tests
             {
                 string path = srv.Name + "/x.txt";
                 srv.Put("arquivos/arquivos/" + path, "12345");
-                srv.Put("arquivos/manifest", Updater.ManifestHeader + "\n" + Md5("54321") + "\t5\t" + path + "\n");
-                Config cfg = srv.Config();
-                cfg.Server = srv.Url + "arquivos/";
-                cfg.FilesUrl = cfg.Server + "arquivos/";
+                Config cfg = srv.ConfigWithManifest(Updater.ManifestHeader + "\n" + Md5("54321") + "\t5\t" + path + "\n");
                 DateTime start = DateTime.UtcNow;
                 LauncherException ex = Assert.Throws<LauncherException>(() => new Updater(cfg, false, new UiState()).Run());
                 Assert.StartsWith("Falha ao baixar " + path + ": ", ex.Message);
