@@ -351,7 +351,6 @@ namespace L2Launcher
             System.Text.StringBuilder b = new System.Text.StringBuilder();
             foreach (char ch in name)
             {
-                if (ch == ' ') break;
                 if (char.IsLetterOrDigit(ch)) b.Append(ch);
             }
             return b.Length > 0 ? b.ToString() : "Launcher";

@@ -34,7 +34,7 @@ namespace L2Launcher.Tests
             Assert.Equal("pt", c.Language);
             Assert.Equal("", c.Layout);
             Assert.Equal("www.example.com", c.Site);
-            Assert.Equal("Lineage", c.Id);
+            Assert.Equal("LineagePrime", c.Id);
 
             // sem o INI externo, o launcher o escreve com os valores embutidos
             c = Config.Load();

@@ -70,7 +70,7 @@ namespace L2Launcher.Tests
                 string exe = Start(srv, File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateServer.exe")));
                 try
                 {
-                    string cache = Path.Combine(Path.GetDirectoryName(exe), "system", "Lineage.cache");
+                    string cache = Path.Combine(Path.GetDirectoryName(exe), "system", "LineagePrime.cache");
                     Assert.True(Support.PumpUntil(() => File.Exists(cache), 60));
                     Assert.Equal(File.ReadAllBytes(Launcher), File.ReadAllBytes(exe));
                     Assert.False(File.Exists(exe + ".l2jtmp"));
