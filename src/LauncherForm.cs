@@ -631,13 +631,13 @@ namespace L2Launcher {
             // anyway.
             btnPlay.Enabled = true;
             btnCheck.Enabled = true;
-            if (ok && !File.Exists(GamePath()))
+            if (ok && !File.Exists(GamePath(cfg)))
                 Fail(Lang.T("Atualizado, mas não encontrei " + cfg.Game + ".", "Updated, but " + cfg.Game + " was not found."),
                      Lang.T("Coloque o " + Program.ExeName + " na pasta principal do jogo (onde fica a pasta system).",
                             "Put " + Program.ExeName + " in the game's main folder (the one with the system folder)."));
         }
 
-        string GamePath() {
+        internal static string GamePath(Config cfg) {
             // GetFullPath throws on paths with invalid characters. The raw game name is then used,
             // and the File.Exists checks treat it as missing.
             try { return Path.GetFullPath(Path.Combine(cfg.BaseDir, cfg.Game)); }
@@ -645,7 +645,7 @@ namespace L2Launcher {
         }
 
         void Play() {
-            string path = GamePath();
+            string path = GamePath(cfg);
             if (!File.Exists(path)) {
                 MessageBox.Show(this, Lang.T(
                     "Não encontrei o jogo em:\n" + path + "\n\nColoque o " + Program.ExeName + " na pasta principal do jogo (onde fica a pasta \"system\").",

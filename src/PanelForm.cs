@@ -212,7 +212,7 @@ namespace L2Launcher {
             if (up.SelfUpdated && SelfUpdate.Restart(up.OldExe)) { Close(); return; }
             btnPlay.Enabled = true;
             btnCheck.Enabled = true;
-            if (ok && !File.Exists(GamePath()))
+            if (ok && !File.Exists(LauncherForm.GamePath(cfg)))
                 Fail(Lang.T("Atualizado, mas não encontrei " + cfg.Game + ".", "Updated, but " + cfg.Game + " was not found.",
                             "Actualizado, pero no se encontró " + cfg.Game + ".", "Обновлено, но " + cfg.Game + " не найден."),
                      Lang.T("Coloque o " + Program.ExeName + " na pasta principal do jogo (onde fica a pasta system).",
@@ -221,13 +221,8 @@ namespace L2Launcher {
                             "Поместите " + Program.ExeName + " в главную папку игры (где находится папка system)."));
         }
 
-        string GamePath() {
-            try { return Path.GetFullPath(Path.Combine(cfg.BaseDir, cfg.Game)); }
-            catch { return cfg.Game; }
-        }
-
         void Play() {
-            string path = GamePath();
+            string path = LauncherForm.GamePath(cfg);
             if (!File.Exists(path)) {
                 MessageBox.Show(this, Lang.T(
                     "Não encontrei o jogo em:\n" + path + "\n\nColoque o " + Program.ExeName + " na pasta principal do jogo (onde fica a pasta \"system\").",
