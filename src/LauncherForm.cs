@@ -362,7 +362,7 @@ namespace L2Launcher {
             base.OnMouseDown(e);
             // In the classic layout only the top 78 logical px (HeaderH) start a drag; in the
             // artwork layout any point does.
-            if (e.Button == MouseButtons.Left && (art != null || e.Y < S(78))) Native.DragWindow(this.Handle);
+            if (e.Button == MouseButtons.Left && (art != null || e.Y < S(HeaderH))) Native.DragWindow(this.Handle);
         }
 
         protected override void OnPaintBackground(PaintEventArgs e) {
