@@ -181,14 +181,14 @@ namespace L2Launcher
             string hashed = fullCheck ? null : cache.Get(f.Path, info.Length, ticks);
             if (hashed == null)
             {
-                // The one-element array is a mutable counter shared with the callback. The first
-                // progress value is per file and the second is overall.
-                long[] hashedSoFar = { 0 };
+                // The callback adds to the captured counter. The first progress value is per file
+                // and the second is overall.
+                long hashedSoFar = 0;
                 hashed = HashFile(info.FullName, delegate(int n)
                 {
                     CheckCancel();
-                    hashedSoFar[0] += n;
-                    ui.Progress(Ratio(hashedSoFar[0], f.Size), Ratio(doneBefore + hashedSoFar[0], total));
+                    hashedSoFar += n;
+                    ui.Progress(Ratio(hashedSoFar, f.Size), Ratio(doneBefore + hashedSoFar, total));
                 });
                 cache.Put(f.Path, info.Length, ticks, hashed);
             }
