@@ -408,43 +408,43 @@ namespace L2Launcher
         private string CacheFile()
         {
             string file = cfg.Id + ".cache";
-            string preferred = Path.Combine(cfg.BaseDir, file);
-            string pasta;
+            string inBaseDir = Path.Combine(cfg.BaseDir, file);
+            string besideGame;
             try
             {
                 // The cache lives in the folder of the game executable. If that path cannot be
                 // resolved, the base folder is used instead.
-                pasta = Path.Combine(
+                besideGame = Path.Combine(
                     Path.GetDirectoryName(Path.GetFullPath(Path.Combine(cfg.BaseDir, cfg.Game))),
                     file);
             }
             catch (Exception)
             {
-                return preferred;
+                return inBaseDir;
             }
-            if (string.Equals(pasta, preferred, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(besideGame, inBaseDir, StringComparison.OrdinalIgnoreCase))
             {
-                return pasta;
+                return besideGame;
             }
             // Cache deixado na base por uma versão antiga é movido para junto do jogo ou apagado.
             try
             {
-                if (File.Exists(preferred))
+                if (File.Exists(inBaseDir))
                 {
-                    if (File.Exists(pasta))
+                    if (File.Exists(besideGame))
                     {
-                        File.Delete(preferred);
+                        File.Delete(inBaseDir);
                     }
-                    else if (Directory.Exists(Path.GetDirectoryName(pasta)))
+                    else if (Directory.Exists(Path.GetDirectoryName(besideGame)))
                     {
-                        File.Move(preferred, pasta);
+                        File.Move(inBaseDir, besideGame);
                     }
                 }
             }
             catch (Exception)
             {
             }
-            return pasta;
+            return besideGame;
         }
 
         private string LocalPath(string relative)
